@@ -352,8 +352,9 @@ internal sealed partial class ProfileManager
             EnsureFileCredentialStore(targetPath);
         }
         catch { if (recoveredPath is not null) Directory.Move(recoveredPath, ActivePath); throw; }
-        // Only a junction is deleted here; a plain .codex folder was already moved out above.
-        if (linkTarget is not null) Directory.Delete(ActivePath);
+        // Only a junction is deleted here, with File.Delete because its target may be gone; a plain
+        // .codex folder was already moved out above.
+        if (linkTarget is not null) File.Delete(ActivePath);
         try { DirectoryJunction.Create(ActivePath, targetPath); }
         catch
         {
@@ -501,6 +502,5 @@ internal sealed partial class ProfileManager
         File.WriteAllText(path, text);
     }
 
-    [GeneratedRegex(@"(?m)^\s*cli_auth_credentials_store\s*=.*$")]
-    private static partial Regex CredentialStoreRegex();
+    private static Regex CredentialStoreRegex() => new(@"(?m)^\s*cli_auth_credentials_store\s*=.*$");
 }
