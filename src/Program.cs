@@ -1,4 +1,6 @@
+using System.Windows.Forms;
 using CodexSwitcher.Services;
+using CodexSwitcher.UI;
 
 namespace CodexSwitcher;
 
@@ -8,6 +10,13 @@ internal static class Program
     private static int Main(string[] args)
     {
         if (args.Contains("--smoke-test")) return SmokeTests.Run();
+
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        var store = new AppSettingsStore();
+        var profiles = new ProfileManager(settingsStore: store);
+        var switcher = new SwitchCoordinator(profiles, new CodexProcessService());
+        Application.Run(new MainForm(profiles, switcher, store));
         return 0;
     }
 }
