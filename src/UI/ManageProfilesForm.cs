@@ -49,13 +49,13 @@ internal sealed class ManageProfilesForm : Form
             if (_list.SelectedItem is ProfileDefinition profile)
                 MainForm.ShowResult(this, await _switcher.SwitchAsync(profile, this, repairUnknown: true));
         });
-        AddButton(4, "Close", Close);
+        AddButton(4, "Close", () => { }).DialogResult = DialogResult.Cancel;
         RefreshList();
     }
 
-    private void AddButton(int row, string text, Action action) => AddButton(row, text, () => { action(); return Task.CompletedTask; });
+    private Button AddButton(int row, string text, Action action) => AddButton(row, text, () => { action(); return Task.CompletedTask; });
 
-    private void AddButton(int row, string text, Func<Task> action)
+    private Button AddButton(int row, string text, Func<Task> action)
     {
         var button = new Button { Text = Localization.T(text), Bounds = new Rectangle(284, 12 + row * 40, 134, 30) };
         button.Click += async (_, _) =>
@@ -66,6 +66,7 @@ internal sealed class ManageProfilesForm : Form
             finally { Enabled = true; RefreshList(); }
         };
         Controls.Add(button);
+        return button;
     }
 
     private void RefreshList()
