@@ -4,7 +4,7 @@ using CodexSwitcher.Models;
 
 namespace CodexSwitcher.Services;
 
-internal sealed partial class ProfileManager
+internal sealed class ProfileManager
 {
     private const string MarkerFileName = ".codex-switcher-profile";
     private readonly string _userRoot;
